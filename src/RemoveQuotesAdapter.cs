@@ -1,0 +1,132 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Ralvotor.QuotesMgr
+{
+	internal sealed partial class RemoveQuotesAdapter : System.IDisposable
+	{
+		/// <summary>
+		/// Set through Task after construction; until then the callbacks forward null.
+		/// </summary>
+		private RemoveQuotesTask mTask;
+		private IRemoveQuotesCallback mCallback;
+		private TaskStorage mTaskStorage;
+		private IntPtr mNativeCallback;
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void updateDelegate(IntPtr task, IntPtr error);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void onTaskCompletedDelegate(IntPtr task);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void onTaskCanceledDelegate(IntPtr task);
+
+		/// <summary>
+		/// The delegates are held in fields so the garbage collector keeps them alive while native
+		/// code holds the function pointers made from them.
+		/// </summary>
+		private updateDelegate mUpdateDelegate;
+		private onTaskCompletedDelegate mOnTaskCompletedDelegate;
+		private onTaskCanceledDelegate mOnTaskCanceledDelegate;
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern IntPtr RemoveQuotesCallback_create(
+			[MarshalAs(UnmanagedType.FunctionPtr)] updateDelegate updateCallback,
+			[MarshalAs(UnmanagedType.FunctionPtr)] onTaskCompletedDelegate onCompletedCallback,
+			[MarshalAs(UnmanagedType.FunctionPtr)] onTaskCanceledDelegate onCanceledCallback);
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void RemoveQuotesCallback_release(IntPtr nativeRemoveQuotesCallback);
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void RemoveQuotesCallback_suppressCallbacks(IntPtr nativeRemoveQuotesCallback);
+		
+		public RemoveQuotesAdapter(IRemoveQuotesCallback callback, TaskStorage taskStorage)
+		{
+			mCallback = callback;
+			mTaskStorage = taskStorage;
+			
+			// Fields are assigned before the native create call, since that call turns these
+			// delegates into function pointers.
+			mUpdateDelegate = update;
+			mOnTaskCompletedDelegate = onTaskCompleted;
+			mOnTaskCanceledDelegate = onTaskCanceled;
+
+			mNativeCallback = RemoveQuotesCallback_create(mUpdateDelegate, mOnTaskCompletedDelegate, mOnTaskCanceledDelegate);
+		}
+
+		public void Dispose()
+		{
+			cleanup(true);
+			GC.SuppressFinalize(this);
+		}
+
+		~RemoveQuotesAdapter()
+		{
+			cleanup(false);
+		}
+		
+		/// <summary>
+		/// Each accessor throws once the native callback is gone, so a disposed adapter cannot be
+		/// reused.
+		/// </summary>
+		public RemoveQuotesTask Task
+		{
+			set
+			{
+				checkNativeCallback();
+				mTask = value;
+			}
+		}
+
+		public IRemoveQuotesCallback Callback
+		{
+			get
+			{
+				checkNativeCallback();
+				return mCallback;
+			}
+		}
+		
+		public IntPtr NativeCallback
+		{
+			get
+			{
+				checkNativeCallback();
+				return mNativeCallback;
+			}
+		}
+		
+		/// <summary>
+		/// Progress update only; the task stays registered.
+		/// </summary>
+		private void update(IntPtr task, IntPtr error)
+		{
+			mCallback.update(mTask, QuotesManagerError.createError(error));
+		}
+
+		/// <summary>
+		/// The managed callback runs before the task is unregistered, so it still sees a registered
+		/// task.
+		/// </summary>
+		private void onTaskCompleted(IntPtr task)
+		{
+			mCallback.onTaskCompleted(mTask);
+			mTaskStorage.unregisterTask(mTask);
+		}
+		
+		private void onTaskCanceled(IntPtr task)
+		{
+			mCallback.onTaskCanceled(mTask);
+			mTaskStorage.unregisterTask(mTask);
+		}
+
+		private void checkNativeCallback()
+		{
+			// A zero handle marks this adapter as disposed.
+			if(IntPtr.Zero == mNativeCallback)
+				throw new System.InvalidOperationException("RemoveQuotesAdapter is already disposed");
+		}
+	}
+}

@@ -1,0 +1,130 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Ralvotor.QuotesMgr
+{
+    internal sealed partial class UpdateQuotesCatalogAdapter : IDisposable
+	{
+		/// <summary>
+		/// Set through Task after construction; until then the callbacks forward null.
+		/// </summary>
+		private UpdateQuotesCatalogTask mTask;
+		private IUpdateQuotesCatalogCallback mCallback;
+		private TaskStorage mTaskStorage;
+		private IntPtr mNativeCallback;
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void onTaskFailedDelegate(IntPtr task, IntPtr error);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void onTaskCompletedDelegate(IntPtr task);
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		public delegate void onTaskCanceledDelegate(IntPtr task);
+
+		/// <summary>
+		/// The delegates are held in fields so the garbage collector keeps them alive while native
+		/// code holds the function pointers made from them.
+		/// </summary>
+		private onTaskFailedDelegate mOnTaskFailedDelegate;
+		private onTaskCompletedDelegate mOnTaskCompletedDelegate;
+		private onTaskCanceledDelegate mOnTaskCanceledDelegate;
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern IntPtr UpdateQuotesCatalogCallback_create(
+			[MarshalAs(UnmanagedType.FunctionPtr)] onTaskFailedDelegate onFailedCallback,
+			[MarshalAs(UnmanagedType.FunctionPtr)] onTaskCompletedDelegate onCompletedCallback,
+			[MarshalAs(UnmanagedType.FunctionPtr)] onTaskCanceledDelegate onCanceledCallback);
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void UpdateQuotesCatalogCallback_release(IntPtr nativeUpdateQuotesCatalogCallback);
+
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void UpdateQuotesCatalogCallback_suppressCallbacks(IntPtr nativeUpdateQuotesCatalogCallback);
+
+		public UpdateQuotesCatalogAdapter(IUpdateQuotesCatalogCallback callback, TaskStorage taskStorage)
+		{
+			mCallback = callback;
+			mTaskStorage = taskStorage;
+			
+			// Fields are assigned before the native create call, since that call turns these
+			// delegates into function pointers.
+			mOnTaskFailedDelegate = onTaskFailed;
+			mOnTaskCompletedDelegate = onTaskCompleted;
+			mOnTaskCanceledDelegate = onTaskCanceled;
+
+			mNativeCallback = UpdateQuotesCatalogCallback_create(mOnTaskFailedDelegate, mOnTaskCompletedDelegate, mOnTaskCanceledDelegate);
+		}
+
+		public void Dispose()
+		{
+			cleanup(true);
+			GC.SuppressFinalize(this);
+		}
+		
+		~UpdateQuotesCatalogAdapter()	
+		{
+			cleanup(false);
+		}
+
+		/// <summary>
+		/// Each accessor throws once the native callback is gone, so a disposed adapter cannot be
+		/// reused.
+		/// </summary>
+		public UpdateQuotesCatalogTask Task
+		{
+			set
+			{
+				checkNativeCallback();
+				mTask = value;
+			}
+		}
+
+		public IUpdateQuotesCatalogCallback Callback
+		{
+			get
+			{
+				checkNativeCallback();
+				return mCallback;
+			}
+		}
+
+		public IntPtr NativeCallback
+		{
+			get
+			{
+				checkNativeCallback();
+				return mNativeCallback;
+			}
+		}
+
+		/// <summary>
+		/// Failure, completion and cancellation each end the task, so each one unregisters it after
+		/// the managed callback has run.
+		/// </summary>
+		private void onTaskFailed(IntPtr task, IntPtr error)
+		{
+			mCallback.onTaskFailed(mTask, QuotesManagerError.createError(error));
+			mTaskStorage.unregisterTask(mTask);
+		}
+
+		private void onTaskCompleted(IntPtr task)
+		{
+			mCallback.onTaskCompleted(mTask);
+			mTaskStorage.unregisterTask(mTask);
+		}
+
+		private void onTaskCanceled(IntPtr task)
+		{
+			mCallback.onTaskCanceled(mTask);
+			mTaskStorage.unregisterTask(mTask);
+		}
+
+		private void checkNativeCallback()
+		{
+			// A zero handle marks this adapter as disposed.
+			if(IntPtr.Zero == mNativeCallback)
+				throw new System.InvalidOperationException("UpdateQuotesCatalogAdapter is already disposed");
+		}
+	}
+}
