@@ -19,6 +19,9 @@ namespace Ralvotor.QuotesMgr
 		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
 		private static extern System.IntPtr QuotesManagerBaseTimeframes_get(System.IntPtr nativeBaseTimeframes, int index);
 
+		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void QuotesManagerBaseTimeframe_release(System.IntPtr nativeBaseTimeframe);
+
 		internal BaseTimeframes(System.IntPtr nativeBaseTimeframes)
 		{
 			// Copies every name up front, so this object does not depend on the native list
@@ -27,8 +30,12 @@ namespace Ralvotor.QuotesMgr
 			mItems = new List<string>(size);
 			for(int i = 0; i < size; ++i)
 			{
+				// Each element is copied to a managed string before being released, since the
+				// string must be read before the handle is freed.
+				System.IntPtr nativeTimeframe = QuotesManagerBaseTimeframes_get(nativeBaseTimeframes, i);
 				// A null native string becomes an empty string, so stored items are never null.
-				var t = Marshal.PtrToStringAnsi(QuotesManagerBaseTimeframes_get(nativeBaseTimeframes, i)) ?? string.Empty;
+				var t = Marshal.PtrToStringAnsi(nativeTimeframe) ?? string.Empty;
+				QuotesManagerBaseTimeframe_release(nativeTimeframe);
 				mItems.Add(t);
 			}
 		}

@@ -11,13 +11,15 @@ namespace Ralvotor.QuotesMgr
         Unknown = 0,
 
         /// <summary>
-        /// BID instrument
+        /// Numeric values are fixed and may be exchanged with the native library.
         /// </summary>
-        BID = 1,
-
-        /// <summary>
-        /// ASK instrument
-        /// </summary>
-        ASK = 2
+        InstrumentTypeForex = 1,
+        InstrumentTypeIndices = 2,
+        InstrumentTypeCommodity = 3,
+        InstrumentTypeTreasury = 4,
+        InstrumentTypeBullion = 5,
+        InstrumentTypeShares = 6,
+        InstrumentTypeFXIndex = 7,
+        InstrumentTypeCFDShares = 8
     }
 }

@@ -82,13 +82,13 @@ namespace Ralvotor.QuotesMgr
             if (baseTimeframe == null)
                 throw new ArgumentNullException("BaseTimeframes is null");
 
-            // An unknown timeframe returns Constants.ZERODATE (1900-01-01 UTC) instead of
+            // An unknown timeframe returns Constants.ZERODATE (zero ticks) instead of
             // throwing.
             if (mBaseTimeframeDates.ContainsKey(baseTimeframe))
                 return mBaseTimeframeDates[baseTimeframe].Key;
 
-            // Because of this, ZERODATE cannot be told apart from a real date converted from 0.0
-            // hours.
+            // Because of this, ZERODATE cannot be told apart from a native OLE date of 0, which
+            // also means no date.
             return Constants.ZERODATE;
         }
         /// <summary>

@@ -141,7 +141,7 @@ namespace Ralvotor.QuotesMgr
 
 		public override void Dispose()
 		{
-			// cleanup is inherited and gets true only on explicit disposal; after it the handle is
+			// cleanup gets true only on explicit disposal; after it the handle is
 			// expected to read zero so checkNativeTask throws.
 			cleanup(true);
 			// The finalizer is skipped once cleanup has run, so native release is not attempted a
@@ -154,6 +154,21 @@ namespace Ralvotor.QuotesMgr
 			// Finalizer path: cleanup gets false, so other managed objects should not be touched
 			// here.
 			cleanup(false);
+		}
+
+		/// <summary>
+		/// Releases the native task and zeroes the handle; on Dispose the adapter goes too, which
+		/// stops the task's callbacks.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero != mNativeTask)
+			{
+				PrepareQuotesTask_release(mNativeTask);
+				mNativeTask = IntPtr.Zero;
+			}
+			if (disposing)
+				mAdapter.Dispose();
 		}
 
 		private void checkNativeTask()

@@ -296,6 +296,29 @@ namespace Ralvotor.QuotesMgr
         }
 
         /// <summary>
+        /// Executes a task. The callbacks arrive on a native thread; the task stays registered
+        /// until its adapter reports that it ended.
+        /// </summary>
+        /// <param name="task">the task</param>
+        public void executeTask(Task task)
+        {
+            checkNativeManager();
+
+            if (task == null)
+                throw new ArgumentNullException("task is null");
+
+            IntPtr nativeTask = task.getNative();
+            mTaskStorage.registerTask(task);
+
+            IntPtr nativeError = IntPtr.Zero;
+            if (!QuotesManager_executeTask(mNativeManager, nativeTask, ref nativeError))
+            {
+                mTaskStorage.unregisterTask(task);
+                QuotesManagerError.throwError(nativeError);
+            }
+        }
+
+        /// <summary>
         /// Cancels a task
         /// </summary>
         /// <param name="task">the task</param>
@@ -352,6 +375,154 @@ namespace Ralvotor.QuotesMgr
         }
 
         /// <summary>
+        /// Checks whether the instrument list has been updated
+        /// </summary>
+        public bool areInstrumentsUpdated()
+        {
+            checkNativeManager();
+
+            IntPtr nativeError = IntPtr.Zero;
+            bool updated = QuotesManager_areInstrumentsUpdated(mNativeManager, ref nativeError);
+            checkError(nativeError);
+            return updated;
+        }
+
+        /// <summary>
+        /// Checks whether the quotes catalog of the instrument has been updated
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="timeframe">target timeframe</param>
+        public bool isQuotesCatalogUpdated(string instrument, string timeframe)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            bool updated = QuotesManager_isQuotesCatalogUpdated(mNativeManager, instrument, timeframe, ref nativeError);
+            checkError(nativeError);
+            return updated;
+        }
+
+        /// <summary>
+        /// Returns the oldest quote date of the catalog
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="timeframe">target timeframe</param>
+        public DateTime getOldestQuoteDate(string instrument, string timeframe)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            double date = QuotesManager_getOldestQuoteDate(mNativeManager, instrument, timeframe, ref nativeError);
+            checkError(nativeError);
+            return TimeConverter.doubleToDateTime(date);
+        }
+
+        /// <summary>
+        /// Returns the latest quote date of the catalog
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="timeframe">target timeframe</param>
+        public DateTime getLatestQuoteDate(string instrument, string timeframe)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            double date = QuotesManager_getLatestQuoteDate(mNativeManager, instrument, timeframe, ref nativeError);
+            checkError(nativeError);
+            return TimeConverter.doubleToDateTime(date);
+        }
+
+        /// <summary>
+        /// Returns the status of the quotes of the range in the cache
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="startDate">start date</param>
+        /// <param name="endDate">end date</param>
+        /// <param name="quotesCount">minimal number of bars, counted back from the end date</param>
+        /// <param name="timeframe">target timeframe</param>
+        /// <param name="amountToLoad">the number of 15 minutes intervals to load</param>
+        public QuotesPreparedStatus areQuotesPrepared(string instrument, DateTime startDate, DateTime endDate, int quotesCount, string timeframe, ref int amountToLoad)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            int status = QuotesManager_areQuotesPreparedStatus(mNativeManager, instrument,
+                TimeConverter.dateTimeToDouble(startDate),
+                TimeConverter.dateTimeToDouble(endDate),
+                quotesCount, timeframe, ref amountToLoad, ref nativeError);
+            checkError(nativeError);
+            return (QuotesPreparedStatus)status;
+        }
+
+        /// <summary>
+        /// Checks whether the quotes of the range are prepared in the cache
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="startDate">start date</param>
+        /// <param name="endDate">end date</param>
+        /// <param name="quotesCount">minimal number of bars, counted back from the end date</param>
+        /// <param name="timeframe">target timeframe</param>
+        public bool areQuotesPrepared(string instrument, DateTime startDate, DateTime endDate, int quotesCount, string timeframe)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            bool prepared = QuotesManager_areQuotesPreparedBool(mNativeManager, instrument,
+                TimeConverter.dateTimeToDouble(startDate),
+                TimeConverter.dateTimeToDouble(endDate),
+                quotesCount, timeframe, ref nativeError);
+            checkError(nativeError);
+            return prepared;
+        }
+
+        /// <summary>
+        /// Sets the storage limit of the cache in bytes, 0 for none
+        /// </summary>
+        public void setStorageLimit(long bytes)
+        {
+            checkNativeManager();
+
+            IntPtr nativeError = IntPtr.Zero;
+            QuotesManager_setStorageLimit(mNativeManager, bytes, ref nativeError);
+            checkError(nativeError);
+        }
+
+        /// <summary>
+        /// Returns the storage limit of the cache in bytes, 0 for none
+        /// </summary>
+        public long getStorageLimit()
+        {
+            checkNativeManager();
+
+            IntPtr nativeError = IntPtr.Zero;
+            long bytes = QuotesManager_getStorageLimit(mNativeManager, ref nativeError);
+            checkError(nativeError);
+            return bytes;
+        }
+
+        /// <summary>
+        /// Returns the size in bytes of the cached quotes of the year
+        /// </summary>
+        /// <param name="instrument">instrument name</param>
+        /// <param name="timeframe">target timeframe</param>
+        /// <param name="year">the year</param>
+        public long getDataSize(string instrument, string timeframe, int year)
+        {
+            checkNativeManager();
+            checkNames(instrument, timeframe);
+
+            IntPtr nativeError = IntPtr.Zero;
+            long bytes = QuotesManager_getDataSize(mNativeManager, instrument, timeframe, year, ref nativeError);
+            checkError(nativeError);
+            return bytes;
+        }
+
+        /// <summary>
         /// Both accessors cast between the enum and int without validation, in either direction.
         /// </summary>
         public WeekendCandleMode mode
@@ -394,6 +565,37 @@ namespace Ralvotor.QuotesMgr
         {
             if (IntPtr.Zero == mNativeManager)
                 throw new InvalidOperationException("QuotesManager is already disposed");
+        }
+
+        private static void checkNames(string instrument, string timeframe)
+        {
+            if (instrument == null)
+                throw new ArgumentNullException("instrument is null");
+            if (timeframe == null)
+                throw new ArgumentNullException("timeframe is null");
+        }
+
+        /// <summary>
+        /// Throws the native error, if there is one.
+        /// </summary>
+        private static void checkError(IntPtr nativeError)
+        {
+            if (IntPtr.Zero != nativeError)
+                QuotesManagerError.throwError(nativeError);
+        }
+
+        /// <summary>
+        /// Releases the native manager; on Dispose the task storage is cleared too.
+        /// </summary>
+        private void cleanup(bool disposing)
+        {
+            if (IntPtr.Zero != mNativeManager)
+            {
+                QuotesManager_release(mNativeManager);
+                mNativeManager = IntPtr.Zero;
+            }
+            if (disposing)
+                mTaskStorage.clear();
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 
+[assembly: CLSCompliant(false)]
+
 namespace Ralvotor.QuotesMgr
 {
     /// <summary>

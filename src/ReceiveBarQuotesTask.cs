@@ -148,7 +148,7 @@ namespace Ralvotor.QuotesMgr
 
 		public override void Dispose()
 		{
-			// Explicit disposal releases the native task through the inherited cleanup and then
+			// Explicit disposal releases the native task through cleanup and then
 			// stops finalization.
 			cleanup(true);
 			GC.SuppressFinalize(this);
@@ -158,6 +158,21 @@ namespace Ralvotor.QuotesMgr
 		{
 			// Runs only when Dispose was never called; cleanup gets false on this path.
 			cleanup(false);
+		}
+
+		/// <summary>
+		/// Releases the native task and zeroes the handle; on Dispose the adapter goes too, which
+		/// stops the task's callbacks.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero != mNativeTask)
+			{
+				ReceiveBarQuotesTask_release(mNativeTask);
+				mNativeTask = IntPtr.Zero;
+			}
+			if (disposing)
+				mAdapter.Dispose();
 		}
 
 		private void checkNativeTask()

@@ -158,6 +158,21 @@ namespace Ralvotor.QuotesMgr
 			cleanup(false);
 		}
 
+		/// <summary>
+		/// Releases the native task and zeroes the handle; on Dispose the adapter goes too, which
+		/// stops the task's callbacks.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero != mNativeTask)
+			{
+				RemoveQuotesTask_release(mNativeTask);
+				mNativeTask = IntPtr.Zero;
+			}
+			if (disposing)
+				mAdapter.Dispose();
+		}
+
 		private void checkNativeTask()
 		{
 			// The handle being zero is the only disposed state this class tracks.

@@ -3,36 +3,38 @@ using System;
 namespace Ralvotor.QuotesMgr
 {
     /// <summary>
-    /// Converts time to string and vice versa
+    /// Internal class.
     /// </summary>
-    public static class TimeConverter
+    /// Convert DateTime to Double and backwards.
+    internal static class TimeConverter
     {
-        /// <summary>
-        /// Times cross the native boundary as fractional hours counted from midnight on 1 January
-        /// 1900 UTC.
-        /// </summary>
-        static TimeConverter()
-        {
-            ZERODATE = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        }
-
-        private static readonly DateTime ZERODATE;
+        #region Public methods
 
         /// <summary>
-        /// The DateTime's Kind is not checked, so a local time is treated as if it were UTC.
-        /// Example: 1900-01-02 06:00 gives 30.0.
+        /// Convert double date to DateTime.
         /// </summary>
-        internal static double dateTimeToDouble(DateTime time)
+        /// <param name="date">The double representation of date and time.</param>
+        /// <returns>The DateTime representation of date and time.</returns>
+        internal static DateTime doubleToDateTime(double date)
         {
-            return time.Subtract(ZERODATE).TotalHours;
+            // Zero is the native value for no date and maps to the sentinel instead of the OLE
+            // epoch.
+            if (0 == date)
+                return Constants.ZERODATE;
+            return OLEDateTimeConverter.FromOADate(date);
         }
-
         /// <summary>
-        /// This is the inverse of dateTimeToDouble. Example: 36.5 gives 1900-01-02 12:30 UTC.
+        /// Convert DateTime to double.
         /// </summary>
-        internal static DateTime doubleToDateTime(double doubleTime)
+        /// <param name="date">The DateTime representation of date and time.</param>
+        /// <returns>The double date.</returns>
+        internal static double dateTimeToDouble(DateTime date)
         {
-            return ZERODATE.Add(TimeSpan.FromHours(doubleTime));
+            // The sentinel maps back to 0, so the round trip through native code keeps it.
+            if (DateTime.Equals(Constants.ZERODATE, date))
+                return 0;
+            return OLEDateTimeConverter.ToOADate(date);
         }
+        #endregion
     }
 }

@@ -120,6 +120,19 @@ namespace Ralvotor.QuotesMgr
 			mTaskStorage.unregisterTask(mTask);
 		}
 
+		/// <summary>
+		/// Stops the native callbacks before the native callback object is released, so no call
+		/// reaches this adapter afterwards; a zero handle makes a second call do nothing.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero == mNativeCallback)
+				return;
+			UpdateInstrumentsCallback_suppressCallbacks(mNativeCallback);
+			UpdateInstrumentsCallback_release(mNativeCallback);
+			mNativeCallback = IntPtr.Zero;
+		}
+
 		private void checkNativeCallback()
 		{
 			// A zero handle marks this adapter as disposed.

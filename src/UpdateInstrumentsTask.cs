@@ -82,6 +82,21 @@ namespace Ralvotor.QuotesMgr
 			cleanup(false);
 		}
 
+		/// <summary>
+		/// Releases the native task and zeroes the handle; on Dispose the adapter goes too, which
+		/// stops the task's callbacks.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero != mNativeTask)
+			{
+				UpdateInstrumentsTask_release(mNativeTask);
+				mNativeTask = IntPtr.Zero;
+			}
+			if (disposing)
+				mAdapter.Dispose();
+		}
+
 		private void checkNativeTask()
 		{
 			// Throws once the native handle is zero, which is the state disposal leaves.

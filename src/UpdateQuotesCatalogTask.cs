@@ -94,7 +94,7 @@ namespace Ralvotor.QuotesMgr
 
 		public override void Dispose()
 		{
-			// Explicit disposal path; the native object is freed through the inherited cleanup.
+			// Explicit disposal path; the native object is freed through cleanup.
 			cleanup(true);
 			GC.SuppressFinalize(this);
 		}
@@ -103,6 +103,21 @@ namespace Ralvotor.QuotesMgr
 		{
 			// Finalizer fallback when Dispose was never called.
 			cleanup(false);
+		}
+
+		/// <summary>
+		/// Releases the native task and zeroes the handle; on Dispose the adapter goes too, which
+		/// stops the task's callbacks.
+		/// </summary>
+		private void cleanup(bool disposing)
+		{
+			if (IntPtr.Zero != mNativeTask)
+			{
+				UpdateQuotesCatalogTask_release(mNativeTask);
+				mNativeTask = IntPtr.Zero;
+			}
+			if (disposing)
+				mAdapter.Dispose();
 		}
 
 		private void checkNativeTask()
