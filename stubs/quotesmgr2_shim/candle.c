@@ -96,3 +96,121 @@ EXPORT bool CandlePeriod_parsePeriod(const char *name, int *unit, int *length)
 {
 	return parsePeriod(name, unit, length);
 }
+
+/* The trading day (its date's day number) that holds the time. */
+static long long tradingDay(long long time, int hourOffset)
+{
+	return floorDiv(time - hourOffset * HOUR_MS, DAY_MS);
+}
+
+/* 0 for Sunday to 6 for Saturday; day 0, 1899-12-30, was a Saturday. */
+static int weekday(long long day)
+{
+	return (int)(((day + 6) % 7 + 7) % 7);
+}
+
+static long long tradingDayStart(long long time, int hourOffset)
+{
+	return tradingDay(time, hourOffset) * DAY_MS + hourOffset * HOUR_MS;
+}
+
+/* The month (months 1) or the year (months 12), in trading days, that holds the time. */
+static void tradingMonths(long long time, int hourOffset, int months, long long *start, long long *end)
+{
+	int year, month, day;
+	calendarDate(tradingDay(time, hourOffset), &year, &month, &day);
+	if (months == 12)
+		month = 1;
+	*start = dayNumber(year, month, 1) * DAY_MS + hourOffset * HOUR_MS;
+	*end = dayNumber(year + (month + months - 1) / 12, (month + months - 1) % 12 + 1, 1) * DAY_MS
+		+ hourOffset * HOUR_MS;
+}
+
+bool candle(long long time, int unit, int length, int hourOffset, int weekOffset,
+	long long *start, long long *end)
+{
+	if (!CandlePeriod_validate(unit, length))
+		return false;
+	long long dayStart = tradingDayStart(time, hourOffset);
+	long long size = length * (unit == Minute ? MINUTE_MS : HOUR_MS);
+	long long day;
+	switch (unit)
+	{
+	case Tick:
+		*start = *end = time;
+		break;
+	case Minute:
+	case Hour:
+		*start = dayStart + floorDiv(time - dayStart, size) * size;
+		*end = *start + size;
+		break;
+	case Day:
+		*start = dayStart;
+		*end = dayStart + DAY_MS;
+		break;
+	case Week:
+		day = tradingDay(time - weekOffset * DAY_MS, hourOffset);
+		*start = (day - (weekday(day) + 6) % 7 + weekOffset) * DAY_MS + hourOffset * HOUR_MS;
+		*end = *start + 7 * DAY_MS;
+		break;
+	default:
+		tradingMonths(time, hourOffset, 1, start, end);
+		break;
+	}
+	return true;
+}
+
+/* True when the trading day that holds the time is a Saturday or a Sunday; lastEnd is then the
+   start of the next Monday's trading day. */
+bool nonTrading(long long time, int hourOffset, long long *lastEnd)
+{
+	long long day = tradingDay(time, hourOffset);
+	int dayOfWeek = weekday(day);
+	if (dayOfWeek != 0 && dayOfWeek != 6)
+		return false;
+	*lastEnd = (day + (dayOfWeek == 6 ? 2 : 1)) * DAY_MS + hourOffset * HOUR_MS;
+	return true;
+}
+
+EXPORT bool CandlePeriod_getCandle(double time, double *start, double *end, int unit, int length,
+	int hourOffset, int weekOffset)
+{
+	long long candleStart, candleEnd;
+	if (!candle(toMs(time), unit, length, hourOffset, weekOffset, &candleStart, &candleEnd))
+		return false;
+	*start = fromMs(candleStart);
+	*end = fromMs(candleEnd);
+	return true;
+}
+
+EXPORT double CandlePeriod_getTradingDayStart(double time, int hourOffset)
+{
+	return fromMs(tradingDayStart(toMs(time), hourOffset));
+}
+
+static void exportMonths(double time, int hourOffset, int months, double *start, double *end)
+{
+	long long monthsStart, monthsEnd;
+	tradingMonths(toMs(time), hourOffset, months, &monthsStart, &monthsEnd);
+	*start = fromMs(monthsStart);
+	*end = fromMs(monthsEnd);
+}
+
+EXPORT void CandlePeriod_getTradingMonth(double time, double *start, double *end, int hourOffset)
+{
+	exportMonths(time, hourOffset, 1, start, end);
+}
+
+EXPORT void CandlePeriod_getTradingYear(double time, double *start, double *end, int hourOffset)
+{
+	exportMonths(time, hourOffset, 12, start, end);
+}
+
+EXPORT bool CandlePeriod_isNonTrading(double date, int hourOffset, double *lastEnd)
+{
+	long long end;
+	if (!nonTrading(toMs(date), hourOffset, &end))
+		return false;
+	*lastEnd = fromMs(end);
+	return true;
+}
