@@ -107,8 +107,7 @@ typedef struct Task
 	bool executed;
 	bool canceled;
 	char instrument[64];
-	int unit;
-	int length;
+	char timeframe[16];
 	long long start;
 	long long end;
 	int quotesCount;
@@ -123,6 +122,8 @@ Error *newError(int code, const char *format, ...);
 /* manager.c: the manager, the server folder and the instruments; lookup needs the manager's lock. */
 Manager *QuotesManager_addRef(Manager *manager);
 void QuotesManager_release(Manager *manager);
+int QuotesManager_getWeekendCandleMode(Manager *manager);
+int QuotesManager_getOpenPriceCandlesMode(Manager *manager);
 Error *updateInstruments(Manager *manager);
 Error *updateQuotesCatalog(Manager *manager, const char *instrument);
 typedef void (*MinuteVisitor)(void *context, const char *instrument, const MinuteBar *minute);
@@ -152,7 +153,7 @@ void callCompleted(Task *task);
 void callBar(Task *task, long long time, const double *bid, const double *ask);
 void callBarsCompleted(Task *task, long long lastMinute, double lastMinuteVolume);
 
-/* quotes.c: the prepare, receive and remove tasks. */
+/* quotes.c: the prepare, receive and remove tasks; prepareLoad counts a prepare task's subtasks. */
 Error *prepareLoad(Task *task);
 void prepareQuotes(Task *task);
 void receiveBarQuotes(Task *task);

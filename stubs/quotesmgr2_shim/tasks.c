@@ -132,7 +132,6 @@ bool stopIfCanceled(Task *task)
 static Task *newTask(int kind, Manager *manager, const char *instrument, const char *timeframe,
 	Callback *callback, Error **error)
 {
-	int unit = 0, length = 0;
 	if (!callback)
 	{
 		*error = newError(BadArgument, "The callback is not set");
@@ -141,7 +140,7 @@ static Task *newTask(int kind, Manager *manager, const char *instrument, const c
 	if (kind != UpdateInstrumentsKind)
 	{
 		pthread_mutex_lock(&manager->lock);
-		bool known = lookup(manager, instrument, timeframe, &unit, &length, error) != NULL;
+		bool known = lookup(manager, instrument, timeframe, NULL, NULL, error) != NULL;
 		pthread_mutex_unlock(&manager->lock);
 		if (!known)
 			return NULL;
@@ -154,8 +153,8 @@ static Task *newTask(int kind, Manager *manager, const char *instrument, const c
 	task->callback = callback;
 	if (instrument)
 		strncpy(task->instrument, instrument, sizeof(task->instrument) - 1);
-	task->unit = unit;
-	task->length = length;
+	if (timeframe)
+		strncpy(task->timeframe, timeframe, sizeof(task->timeframe) - 1);
 	return task;
 }
 
@@ -202,9 +201,19 @@ static Task *newRangeTask(int kind, Manager *manager, const char *instrument, do
 EXPORT Task *QuotesManager_createPrepareQuotesTask(Manager *manager, const char *instrument,
 	double startDate, double endDate, int quotesCount, const char *timeframe, Callback *callback, Error **error)
 {
-	return newRangeTask(PrepareQuotesKind, manager, instrument, startDate, endDate, quotesCount,
+	Task *task = newRangeTask(PrepareQuotesKind, manager, instrument, startDate, endDate, quotesCount,
 		timeframe, callback, error);
+	Error *loadError = task ? prepareLoad(task) : NULL;
+	if (loadError)
+	{
+		releaseTask(task);
+		*error = loadError;
+		return NULL;
+	}
+	return task;
 }
+
+EXPORT int PrepareQuotesTask_getTotalSubtasks(Task *task) { return task->totalSubtasks; }
 
 EXPORT Task *QuotesManager_createReceiveBarQuotesTask(Manager *manager, const char *instrument,
 	double startDate, double endDate, int quotesCount, const char *timeframe, Callback *callback, Error **error)
@@ -250,8 +259,14 @@ static void *runTask(void *argument)
 			else if (!stopIfCanceled(task))
 				callCompleted(task);
 			break;
+		case PrepareQuotesKind:
+			prepareQuotes(task);
+			break;
+		case ReceiveBarQuotesKind:
+			receiveBarQuotes(task);
+			break;
 		default:
-			callCompleted(task);
+			removeQuotes(task);
 			break;
 		}
 	}
