@@ -242,9 +242,12 @@ static void buildBars(Task *task, const Minutes *minutes, int unit, int length, 
 		}
 		else
 		{
-			if (last && !deliver(task, &bar, delivered++ ? &previous : NULL, openPriceMode))
-				return;
-			previous = bar;
+			if (last)
+			{
+				if (!deliver(task, &bar, delivered++ ? &previous : NULL, openPriceMode))
+					return;
+				previous = bar;
+			}
 			bar = *minute;
 			bar.time = start;
 		}

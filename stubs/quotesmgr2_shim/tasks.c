@@ -6,7 +6,8 @@
 #include <string.h>
 #include "standin.h"
 
-static Callback *newCallback(void)
+/* A callback object with the function pointers that its kind of task calls. */
+static Callback *newCallback(void *update, void *onFailed, void *onCompleted, void *onCanceled)
 {
 	Callback *callback = calloc(1, sizeof(Callback));
 	pthread_mutexattr_t attributes;
@@ -15,6 +16,10 @@ static Callback *newCallback(void)
 	pthread_mutex_init(&callback->lock, &attributes);
 	pthread_mutexattr_destroy(&attributes);
 	callback->refs = 1;
+	callback->update = update;
+	callback->failed = onFailed;
+	callback->completed = onCompleted;
+	callback->canceled = onCanceled;
 	return callback;
 }
 
@@ -35,39 +40,29 @@ static void suppressCallbacks(Callback *callback)
 
 EXPORT Callback *UpdateInstrumentsCallback_create(void *onFailed, void *onCompleted, void *onCanceled)
 {
-	Callback *callback = newCallback();
-	callback->failed = onFailed;
-	callback->completed = onCompleted;
-	callback->canceled = onCanceled;
-	return callback;
+	return newCallback(NULL, onFailed, onCompleted, onCanceled);
 }
 
 EXPORT Callback *UpdateQuotesCatalogCallback_create(void *onFailed, void *onCompleted, void *onCanceled)
 {
-	return UpdateInstrumentsCallback_create(onFailed, onCompleted, onCanceled);
+	return newCallback(NULL, onFailed, onCompleted, onCanceled);
 }
 
 EXPORT Callback *PrepareQuotesCallback_create(void *update, void *onCompleted, void *onCanceled)
 {
-	Callback *callback = newCallback();
-	callback->update = update;
-	callback->completed = onCompleted;
-	callback->canceled = onCanceled;
-	return callback;
+	return newCallback(update, NULL, onCompleted, onCanceled);
 }
 
 EXPORT Callback *RemoveQuotesCallback_create(void *update, void *onCompleted, void *onCanceled)
 {
-	return PrepareQuotesCallback_create(update, onCompleted, onCanceled);
+	return newCallback(update, NULL, onCompleted, onCanceled);
 }
 
 EXPORT Callback *ReceiveBarQuotesCallback_create(void *nextBarQuote, void *onFailed, void *onCompleted, void *onCanceled)
 {
-	Callback *callback = newCallback();
+	Callback *callback = newCallback(NULL, onFailed, NULL, onCanceled);
 	callback->bar = nextBarQuote;
-	callback->failed = onFailed;
 	callback->barsCompleted = onCompleted;
-	callback->canceled = onCanceled;
 	return callback;
 }
 
@@ -241,23 +236,28 @@ EXPORT int RemoveQuotesTask_getYear(Task *task, int index)
 
 EXPORT int RemoveQuotesTask_getYearsCount(Task *task) { return task->yearsCount; }
 
+/* Ends an update task with its error, or with completion unless it is canceled. */
+static void endUpdate(Task *task, Error *error)
+{
+	if (error)
+		callFailed(task, error);
+	else if (!stopIfCanceled(task))
+		callCompleted(task);
+}
+
 /* The worker thread of a task: every task ends with one of completed, failed or canceled. */
 static void *runTask(void *argument)
 {
 	Task *task = argument;
-	Error *error = NULL;
 	if (!stopIfCanceled(task))
 	{
 		switch (task->kind)
 		{
 		case UpdateInstrumentsKind:
+			endUpdate(task, updateInstruments(task->manager));
+			break;
 		case UpdateQuotesCatalogKind:
-			error = task->kind == UpdateInstrumentsKind ? updateInstruments(task->manager)
-				: updateQuotesCatalog(task->manager, task->instrument);
-			if (error)
-				callFailed(task, error);
-			else if (!stopIfCanceled(task))
-				callCompleted(task);
+			endUpdate(task, updateQuotesCatalog(task->manager, task->instrument));
 			break;
 		case PrepareQuotesKind:
 			prepareQuotes(task);
