@@ -34,9 +34,18 @@ static bool isCached(const Minutes *cache, long long time)
 	return index < cache->count && cache->items[index].time == time;
 }
 
+/* The indexes of the first minute of the year and of the first after it. */
+static void yearIndexes(const Minutes *minutes, int year, int *first, int *next)
+{
+	*first = firstFrom(minutes, dayNumber(year, 1, 1) * DAY_MS);
+	*next = firstFrom(minutes, dayNumber(year + 1, 1, 1) * DAY_MS);
+}
+
 static int countInYear(const Minutes *minutes, int year)
 {
-	return firstFrom(minutes, dayNumber(year + 1, 1, 1) * DAY_MS) - firstFrom(minutes, dayNumber(year, 1, 1) * DAY_MS);
+	int first, next;
+	yearIndexes(minutes, year, &first, &next);
+	return next - first;
 }
 
 /* The quotesCount rule: the start moves back until [start, end] holds quotesCount bars of the
@@ -327,8 +336,8 @@ void removeQuotes(Task *task)
 		if (data)
 		{
 			Minutes *cache = &data->cache;
-			int first = firstFrom(cache, dayNumber(years[i], 1, 1) * DAY_MS);
-			int next = firstFrom(cache, dayNumber(years[i] + 1, 1, 1) * DAY_MS);
+			int first, next;
+			yearIndexes(cache, years[i], &first, &next);
 			memmove(&cache->items[first], &cache->items[next], (cache->count - next) * sizeof(MinuteBar));
 			cache->count -= next - first;
 		}
