@@ -95,7 +95,7 @@ static FILE *openServerFile(const char *folder, const char *name, Error **error)
 	return file;
 }
 
-Error *readInstruments(const char *folder, InstrumentData **instruments, int *count)
+static Error *readInstruments(const char *folder, InstrumentData **instruments, int *count)
 {
 	Error *error = NULL;
 	FILE *file = openServerFile(folder, "instruments.csv", &error);
@@ -118,7 +118,9 @@ Error *readInstruments(const char *folder, InstrumentData **instruments, int *co
 	return NULL;
 }
 
-Error *readQuotes(const char *folder, MinuteVisitor visit, void *context)
+typedef void (*MinuteVisitor)(void *context, const char *instrument, const MinuteBar *minute);
+
+static Error *readQuotes(const char *folder, MinuteVisitor visit, void *context)
 {
 	Error *error = NULL;
 	FILE *file = openServerFile(folder, "quotes.csv", &error);
@@ -141,7 +143,7 @@ Error *readQuotes(const char *folder, MinuteVisitor visit, void *context)
 }
 
 /* Widens the catalog of the instrument of the minute, in an InstrumentArray. */
-void catalogVisitor(void *instruments, const char *instrument, const MinuteBar *minute)
+static void catalogVisitor(void *instruments, const char *instrument, const MinuteBar *minute)
 {
 	InstrumentArray *array = instruments;
 	for (int i = 0; i < array->count; ++i)

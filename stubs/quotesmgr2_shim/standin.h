@@ -126,11 +126,7 @@ int QuotesManager_getWeekendCandleMode(Manager *manager);
 int QuotesManager_getOpenPriceCandlesMode(Manager *manager);
 Error *updateInstruments(Manager *manager);
 Error *updateQuotesCatalog(Manager *manager, const char *instrument);
-typedef void (*MinuteVisitor)(void *context, const char *instrument, const MinuteBar *minute);
-Error *readInstruments(const char *folder, InstrumentData **instruments, int *count);
-Error *readQuotes(const char *folder, MinuteVisitor visit, void *context);
 Error *readMinutes(const char *folder, const char *instrument, Minutes *minutes);
-void catalogVisitor(void *instruments, const char *instrument, const MinuteBar *minute);
 InstrumentData *lookup(Manager *manager, const char *instrument, const char *timeframe,
 	int *unit, int *length, Error **error);
 void addMinute(Minutes *minutes, const MinuteBar *minute);
