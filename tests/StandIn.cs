@@ -26,10 +26,10 @@ namespace Ralvotor.QuotesMgr.Tests
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "quotesmgr-" + Guid.NewGuid().ToString("N"));
 		public readonly QuotesManager Manager;
 
-		public Host(string quotes, string instruments = Instruments)
+		public Host(string quotes)
 		{
 			Directory.CreateDirectory(Folder);
-			File.WriteAllText(Path.Combine(Folder, "instruments.csv"), instruments);
+			File.WriteAllText(Path.Combine(Folder, "instruments.csv"), Instruments);
 			File.WriteAllText(Path.Combine(Folder, "quotes.csv"), quotes);
 			IntPtr nativeManager = QuotesManagerStandIn_create(Folder);
 			Manager = QuotesManagerFactory.create(nativeManager);
@@ -40,7 +40,7 @@ namespace Ralvotor.QuotesMgr.Tests
 		/// Lines of quotes.csv: a minute each from the start, prices rising by 0.0001 a minute
 		/// from 1.1, bid volume 1, 2, 3..., the ask 0.0002 above the bid and ask volume twice the bid's.
 		/// </summary>
-		public static string Minutes(string instrument, DateTime start, int count, int minutesApart = 1)
+		public static string Minutes(string instrument, DateTime start, int count)
 		{
 			var quotes = new StringBuilder();
 			for (int i = 0; i < count; ++i)
@@ -48,7 +48,7 @@ namespace Ralvotor.QuotesMgr.Tests
 				double open = 1.1 + i * 0.0001, close = open + 0.00005;
 				quotes.Append(string.Format(CultureInfo.InvariantCulture,
 					"{0};{1:yyyy-MM-dd HH:mm};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}\n",
-					instrument, start.AddMinutes(i * minutesApart), open, open + 0.0003, open - 0.0001, close, i + 1,
+					instrument, start.AddMinutes(i), open, open + 0.0003, open - 0.0001, close, i + 1,
 					open + 0.0002, open + 0.0005, open + 0.0001, close + 0.0002, 2 * (i + 1)));
 			}
 			return quotes.ToString();
@@ -75,10 +75,10 @@ namespace Ralvotor.QuotesMgr.Tests
 				return run(task, recorder);
 		}
 
-		public Recorder prepare(string instrument, DateTime start, DateTime end, int quotesCount = 0)
+		public Recorder prepare(string instrument, DateTime start, DateTime end)
 		{
 			var recorder = new Recorder();
-			using (var task = Manager.createPrepareQuotesTask(instrument, start, end, quotesCount, "m1", recorder))
+			using (var task = Manager.createPrepareQuotesTask(instrument, start, end, 0, "m1", recorder))
 				return run(task, recorder);
 		}
 
