@@ -92,6 +92,7 @@ namespace Ralvotor.QuotesMgr.Tests
 			Assert.True(host.Manager.isQuotesCatalogUpdated("EUR/USD", "m1"));
 			Assert.Equal(Monday, host.Manager.getOldestQuoteDate("EUR/USD", "m1"));
 			Assert.Equal(Monday.AddHours(1), host.Manager.getLatestQuoteDate("EUR/USD", "m1"));
+			Assert.Equal(Constants.ZERODATE, host.Manager.getLatestQuoteDate("US30", "m1"));
 		}
 
 		[Fact]
