@@ -21,15 +21,15 @@ namespace Ralvotor.QuotesMgr
         /// <summary>
         /// Returns OLE date format represetation of the DateTime object. It does not matter in what timezone the time is specified.
         /// </summary>
-        /// <param name="a">DateTime object</param>
+        /// <param name="date">DateTime object</param>
         /// <returns>OLE date</returns>
-        public static Double ToOADate(DateTime a)
+        public static Double ToOADate(DateTime date)
         {
-            if (a.Ticks == 0)
+            if (date.Ticks == 0)
                 return 0;
 
             double d = 0;
-            Int64 ticks = a.Ticks;
+            Int64 ticks = date.Ticks;
 
             // Values under one day are treated as a time only and moved onto the OLE epoch day.
             if (ticks < TicksPerDay)
@@ -40,31 +40,30 @@ namespace Ralvotor.QuotesMgr
             {
                 throw new System.OverflowException("OLE date is invalid");
             }
-            //milleseconds
-            Int64 dticks = (ticks - DoubleDateOffset) / TicksPerMillSec;
+            Int64 milliseconds = (ticks - DoubleDateOffset) / TicksPerMillSec;
 
             // Example: noon on the epoch day is 43200000 ms, and 43200000 / 86400000 gives 0.5.
-            if (dticks >= 0)
+            if (milliseconds >= 0)
             {
-                d = ((double)dticks) / MillSecPerDay;
+                d = ((double)milliseconds) / MillSecPerDay;
             }
             else
             {
                 // Before the epoch the integer part counts backwards while the fraction stays
                 // positive, so -1.25 means 6:00 on the day before the epoch.
-                Int64 remainder4DblDate = dticks % MillSecPerDay;
+                Int64 remainder = milliseconds % MillSecPerDay;
 
-                if (remainder4DblDate != 0)//it is non integer so represents day and time 
+                if (remainder != 0)//it is non integer so represents day and time 
                 {
                     //substract day and add value of current day time
-                    Int64 timeValue = MillSecPerDay + remainder4DblDate;
+                    Int64 timeValue = MillSecPerDay + remainder;
                     // Example: 6:00 one day before the epoch is -64800000 ms, with remainder
                     // -64800000 and timeValue 21600000; subtracting 43200000 gives -108000000,
                     // which is -1.25 days.
-                    dticks -= (timeValue * 2);
+                    milliseconds -= (timeValue * 2);
                 }
 
-                d = ((double)dticks) / MillSecPerDay;
+                d = ((double)milliseconds) / MillSecPerDay;
             }
 
             return d;
@@ -86,10 +85,10 @@ namespace Ralvotor.QuotesMgr
             // This reverses the sign of the fraction on negative dates, mirroring ToOADate.
             if (n < 0L)
             {
-                Int64 value1 = n % MillSecPerDay;
-                n -= value1 * 2L;
+                Int64 remainder = n % MillSecPerDay;
+                n -= remainder * 2L;
             }
-            n += DateOffsetOnTiksPerMillSec;
+            n += DoubleDateOffsetInMillSec;
 
             if (n < 0)
                 throw new System.ArgumentException("Not a valid value");
@@ -100,21 +99,21 @@ namespace Ralvotor.QuotesMgr
             return TicksPerMillSec * n;
         }
 
-        private static readonly Int64 TicksPerMillSec = (Int64)10000;
-        private static readonly Double OADateMin = (Double)(-657435);
-        private static readonly Double OADateMax = (Double)2958466;
-        private static readonly Int64 MillSecPerDay = (Int64)86400000;
+        private static readonly Int64 TicksPerMillSec = 10000;
+        private static readonly Double OADateMin = -657435;
+        private static readonly Double OADateMax = 2958466;
+        private static readonly Int64 MillSecPerDay = 86400000;
         /// <summary>
         /// 10000 ticks per ms times 86400000 ms per day.
         /// </summary>
-        private static readonly Int64 TicksPerDay = (Int64)864000000000;
-        private static readonly Int64 OADateMinInTicks = (Int64)31241376000000000;
-        private static readonly Int64 DateOffsetOnTiksPerMillSec = (Int64)59926435200000;
+        private static readonly Int64 TicksPerDay = 864000000000;
+        private static readonly Int64 OADateMinInTicks = 31241376000000000;
+        private static readonly Int64 DoubleDateOffsetInMillSec = 59926435200000;
         /// <summary>
-        /// DateOffsetOnTiksPerMillSec times TicksPerMillSec, so the two constants must stay
+        /// DoubleDateOffsetInMillSec times TicksPerMillSec, so the two constants must stay
         /// consistent.
         /// </summary>
-        private static readonly Int64 DoubleDateOffset = (Int64)599264352000000000;
-        private static readonly Int64 MaxValueOfMillSec = (Int64)315537897600000;
+        private static readonly Int64 DoubleDateOffset = 599264352000000000;
+        private static readonly Int64 MaxValueOfMillSec = 315537897600000;
     }
 }
