@@ -19,7 +19,7 @@ namespace Ralvotor.QuotesMgr
         {
             // Zero is the native value for no date and maps to the sentinel instead of the OLE
             // epoch.
-            if (0 == date)
+            if (Constants.ZEROTIME == date)
                 return Constants.ZERODATE;
             return OLEDateTimeConverter.FromOADate(date);
         }
@@ -32,7 +32,7 @@ namespace Ralvotor.QuotesMgr
         {
             // The sentinel maps back to 0, so the round trip through native code keeps it.
             if (DateTime.Equals(Constants.ZERODATE, date))
-                return 0;
+                return Constants.ZEROTIME;
             return OLEDateTimeConverter.ToOADate(date);
         }
         #endregion
