@@ -9,7 +9,7 @@ namespace Ralvotor.QuotesMgr
     public partial class QuotesManager : IDisposable
     {
         /// <summary>
-        /// Nested Types. Status of prepared quotes in cache
+        /// Status of prepared quotes in cache
         /// </summary>
         public enum QuotesPreparedStatus
         {

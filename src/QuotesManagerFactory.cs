@@ -9,7 +9,7 @@ namespace Ralvotor.QuotesMgr
     public class QuotesManagerFactory
     {
         /// <summary>
-        /// These constants are not used by any code shown here.
+        /// The default offsets of the trading day, in hours, and of the trading week, in days.
         /// </summary>
         private const int DefaultTradingDayOffset = -7;
         private const int DefaultTradingWeekOffset = 0;
