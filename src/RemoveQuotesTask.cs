@@ -26,9 +26,9 @@ namespace Ralvotor.QuotesMgr
 	public partial class RemoveQuotesTask : Task
 	{
 		/// <summary>Releasing the resources that are used by object.</summary>
-		/// <param name="nativeReceiveBarQuotesTask">The native object.</param>
+		/// <param name="nativeRemoveQuotesTask">The native object.</param>
 		[DllImport("quotesmgr2_shim", CallingConvention = CallingConvention.Cdecl)]
-		private static extern void RemoveQuotesTask_release(IntPtr nativeReceiveBarQuotesTask);
+		private static extern void RemoveQuotesTask_release(IntPtr nativeRemoveQuotesTask);
 
 		/// <summary>
 		/// Years are stored on the native side; the managed wrapper keeps no copy of them.
