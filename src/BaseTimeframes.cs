@@ -34,9 +34,9 @@ namespace Ralvotor.QuotesMgr
 				// string must be read before the handle is freed.
 				System.IntPtr nativeTimeframe = QuotesManagerBaseTimeframes_get(nativeBaseTimeframes, i);
 				// A null native string becomes an empty string, so stored items are never null.
-				var t = Marshal.PtrToStringAnsi(nativeTimeframe) ?? string.Empty;
+				var timeframe = Marshal.PtrToStringAnsi(nativeTimeframe) ?? string.Empty;
 				QuotesManagerBaseTimeframe_release(nativeTimeframe);
-				mItems.Add(t);
+				mItems.Add(timeframe);
 			}
 		}
 

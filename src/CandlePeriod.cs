@@ -63,9 +63,9 @@ namespace Ralvotor.QuotesMgr
 		{
 			// The native parser takes int references; the enum is copied in and converted back
 			// after the call.
-			int unit_ = (int)unit;
-			bool retVal = CandlePeriod_parsePeriod(name, ref unit_, ref unitLength);
-			unit = (Unit)unit_;
+			int nativeUnit = (int)unit;
+			bool retVal = CandlePeriod_parsePeriod(name, ref nativeUnit, ref unitLength);
+			unit = (Unit)nativeUnit;
 			return retVal;
 		}
 

@@ -116,11 +116,9 @@ namespace Ralvotor.QuotesMgr
         /// </summary>
         internal Instrument(IntPtr nativeInstrument)
         {
-            IntPtr nativeName = QuotesManagerInstrument_getName(nativeInstrument);
             // A null native string becomes an empty string, so getName never returns null.
-            mName = Marshal.PtrToStringAnsi(nativeName) ?? string.Empty;
-            nativeName = QuotesManagerInstrument_getContractCurrency(nativeInstrument);
-            mContractCurrency = Marshal.PtrToStringAnsi(nativeName) ?? string.Empty;
+            mName = Marshal.PtrToStringAnsi(QuotesManagerInstrument_getName(nativeInstrument)) ?? string.Empty;
+            mContractCurrency = Marshal.PtrToStringAnsi(QuotesManagerInstrument_getContractCurrency(nativeInstrument)) ?? string.Empty;
             mPrecision = QuotesManagerInstrument_getPrecision(nativeInstrument);
             mPointSize = QuotesManagerInstrument_getPointSize(nativeInstrument);
             mInstrumentType = QuotesManagerInstrument_getInstrumentType(nativeInstrument);
@@ -135,11 +133,11 @@ namespace Ralvotor.QuotesMgr
                 // BaseTimeframes
                 mBaseTimeframes = new BaseTimeframes(nativeBaseTimeframes);
 
-                int nativeBaseTimeframesCount = mBaseTimeframes.size();
+                int baseTimeframesCount = mBaseTimeframes.size();
                 // The key is the timeframe name, and the value pairs the oldest date (Key) with
                 // the latest date (Value).
-                mBaseTimeframeDates = new Dictionary<string, KeyValuePair<DateTime, DateTime>>(nativeBaseTimeframesCount);
-                for (int i = 0; i < nativeBaseTimeframesCount; ++i)
+                mBaseTimeframeDates = new Dictionary<string, KeyValuePair<DateTime, DateTime>>(baseTimeframesCount);
+                for (int i = 0; i < baseTimeframesCount; ++i)
                 {
                     string basetimeframe = mBaseTimeframes.get(i);
                     //1) OldestQuote

@@ -136,14 +136,14 @@ namespace Ralvotor.QuotesMgr
                 return null;
 
             // get error message
-            string error = Marshal.PtrToStringAnsi(QuotesManagerError_getMessage(nativeError));
-            if (error == null)
-                error = "Unknown error";
+            string message = Marshal.PtrToStringAnsi(QuotesManagerError_getMessage(nativeError));
+            if (message == null)
+                message = "Unknown error";
             // get error code
             ErrorCode code = (ErrorCode)QuotesManagerError_getCode(nativeError);
             // get error subcode
             int subCode = QuotesManagerError_getSubCode(nativeError);
-            return new QuotesManagerError(error, code, subCode);
+            return new QuotesManagerError(message, code, subCode);
         }
 
         /// <summary>
