@@ -13,7 +13,7 @@ namespace Ralvotor.QuotesMgr
             return Directory.GetCurrentDirectory();
         }
 
-        public static string GetExecutingAssemblyLocation()
+        public static string GetMainModuleLocation()
         {
             // This gives the main module path of the process, which may be the host executable.
             return Process.GetCurrentProcess().MainModule.FileName;

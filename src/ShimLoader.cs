@@ -80,7 +80,7 @@ namespace Ralvotor.QuotesMgr
 	{
         static ShimLoader()
         {
-            string executingAssemblyPath = Path.GetDirectoryName(EnvironmentExtension.GetExecutingAssemblyLocation());
+            string mainModuleFolderPath = Path.GetDirectoryName(EnvironmentExtension.GetMainModuleLocation());
             string configFilePath = Path.Combine(EnvironmentExtension.GetCurrentDirectory(), CONFIGURATION_FILE_NAME);
             if (File.Exists(configFilePath))
             {
@@ -91,7 +91,7 @@ namespace Ralvotor.QuotesMgr
             }
             else
             {
-                configFilePath = Path.Combine(executingAssemblyPath, CONFIGURATION_FILE_NAME);
+                configFilePath = Path.Combine(mainModuleFolderPath, CONFIGURATION_FILE_NAME);
                 if (File.Exists(configFilePath))
                 {
                     loadNativeLibraries(configFilePath);
