@@ -197,7 +197,7 @@ namespace Ralvotor.QuotesMgr
         /// <param name="instrument">instrument name</param>
         /// <param name="startDate">start date</param>
         /// <param name="endDate">end date</param>
-        /// <param name="minCount">minimal number of; if the requested range turns to hold less bars, the beginning of period will get reduced.</param>
+        /// <param name="minCount">minimal number of bars; if the requested range turns to hold less bars, the beginning of period will get reduced.</param>
         /// <param name="timeframe">target timeframe</param>
         /// <param name="callback">The task callback</param>
         public PrepareQuotesTask createPrepareQuotesTask(string instrument, DateTime startDate, DateTime endDate, int minCount, string timeframe, IPrepareQuotesCallback callback)
@@ -233,7 +233,7 @@ namespace Ralvotor.QuotesMgr
         /// <param name="instrument">instrument name</param>
         /// <param name="startDate">start date</param>
         /// <param name="endDate">end date</param>
-        /// <param name="minCount">maximal bars count in a package</param>
+        /// <param name="minCount">minimal number of bars, counted back from the end date</param>
         /// <param name="timeframe">target timeframe</param>
         /// <param name="callback">The task callback</param>
         public ReceiveBarQuotesTask createReceiveBarQuotesTask(string instrument,
